@@ -1,4 +1,3 @@
-using HidAppOne;
 using nRFReadyDongleLibrary;
 using System;
 using UsbLibrary;

@@ -278,6 +278,10 @@ namespace jalroRio
             public uint bl_crc;
             public uint bl_version;
             public byte[] aesKeys;
+            public int header_size
+            {
+                get { return HEX_HEAD_SIZE - 2; }
+            }
             public void getDfuHexFileHeadInfo(byte[] info)
             {
                 aesKeys = new byte[7];

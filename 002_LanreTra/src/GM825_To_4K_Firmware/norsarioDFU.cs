@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Threading;
 
-using norsarioCommand;
 using jalroRio;
 
 namespace cyvoVik

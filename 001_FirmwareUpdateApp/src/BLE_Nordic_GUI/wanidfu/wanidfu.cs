@@ -428,11 +428,8 @@ namespace cyvoVik
                     dfuStart();
                     return true;
                 }
-                else
-                {
-                        onEventsCallBack(11, (int)dfu_type, "");
-                }
             }
+            onEventsCallBack(11, (int)dfu_type, "");
             return false;
         }
 

@@ -1,5 +1,4 @@
 using System;
-using FirmwareUpdateApp.Code;
 
 using jalroRio;
 using cyvoVik;
