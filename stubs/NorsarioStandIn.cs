@@ -17,6 +17,7 @@ namespace UsbLibrary
             public uint crc;
             public byte[] data;
             public int packetSize;
+            public bool finished;
 
             public bool Valid()
             {
@@ -120,12 +121,16 @@ namespace UsbLibrary
                 case 0x03:
                 case 0x04:
                 case 0x06:
-                    mcu.softdevice = (sub == 0x04 && mcu.section != null && mcu.section.sub == 0x03) ? mcu.section : null;
-                    mcu.section = new Section();
-                    mcu.section.sub = sub;
-                    mcu.section.data = new byte[ToUInt32(packet, 8)];
-                    mcu.section.crc = ToUInt32(packet, 12);
-                    random.NextBytes(mcu.rng);
+                    // the same info again (a retransmission, or a retry) keeps the section and its random bytes
+                    if (mcu.section == null || mcu.section.sub != sub || mcu.section.data.Length != ToUInt32(packet, 8) || mcu.section.crc != ToUInt32(packet, 12))
+                    {
+                        mcu.softdevice = (sub == 0x04 && mcu.section != null && mcu.section.sub == 0x03) ? mcu.section : null;
+                        mcu.section = new Section();
+                        mcu.section.sub = sub;
+                        mcu.section.data = new byte[ToUInt32(packet, 8)];
+                        mcu.section.crc = ToUInt32(packet, 12);
+                        random.NextBytes(mcu.rng);
+                    }
                     byte[] info = new byte[6];
                     info[0] = sub;
                     mcu.rng.CopyTo(info, 1);
@@ -147,8 +152,12 @@ namespace UsbLibrary
                         mcu.appVersion = BitConverter.ToUInt16(packet, 9);
                         dfuMode = false;
                     }
-                    mcu.section = null;
-                    mcu.softdevice = null;
+                    // the section stays, so that a finish sent again is answered again
+                    if (mcu.section != null && !mcu.section.finished)
+                    {
+                        mcu.section.finished = true;
+                        Console.WriteLine("stand-in PID {0}: {1} finish {2}", mcu.pid, sub == 0x05 ? "bootloader" : "application", ok ? "acked" : "refused");
+                    }
                     if (sub == 0x05)
                     {
                         return new byte[] { sub, (byte)(ok ? 0x00 : 0x04) };
