@@ -78,7 +78,7 @@ namespace FirmwareUpdateApp.Tests
         public void PluggedMouseAndDongleShowTheirVersionsAndTheOkPrompt()
         {
             CUsbEvents usb = Plug("1915:0726,1915:0728");
-            RunUntilAsked(usb);
+            Run(usb, () => usb.msgInfo.Contains("3. Dongle Mcu2's") && usb.msgInfo.Contains("Please press [OK]"));
 
             Assert.Contains("1. Mouse's version:1.00,The latest version: 1.02", usb.msgInfo);
             Assert.Contains("2. Dongle's version:1.00,The latest version: 1.02", usb.msgInfo);

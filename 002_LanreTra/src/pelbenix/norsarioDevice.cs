@@ -1019,7 +1019,7 @@ namespace pelbenix
                     }
                     if (c > 0)
                     {
-                        Array.Copy(driver_data.tx_data, 0, sndBuffer, 2, c);
+                        Array.Copy(driver_data.tx_data, s, sndBuffer, 2, c);
                         dataSend(sndBuffer, 1);
                     }
                     else
