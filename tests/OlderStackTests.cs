@@ -145,12 +145,7 @@ namespace FirmwareUpdateApp.Tests
             link.device.usbDevice.driver_get_device_buttons();
             Assert.True(link.Settle());
 
-            byte[] read = new byte[186];
-            foreach (byte[] packet in link.received.Where(p => p[0] == 0x46))
-            {
-                Array.Copy(packet, 2, read, ((packet[1] & 0x80) != 0 ? 0 : packet[1]) * 62, 62);
-            }
-            Assert.Equal(buttons, read.Take(130));
+            Assert.Equal(buttons, link.Read(0x46, 130));
         }
 
         [Fact]

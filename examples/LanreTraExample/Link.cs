@@ -96,6 +96,18 @@ namespace LanreTraExample
             return Pump(() => clock.ElapsedMilliseconds - lastSend > 700 && work.Count == 0);
         }
 
+        // The setting's bytes, put together from the received packets of one read command
+        public byte[] Read(byte cmd, int length)
+        {
+            byte[] data = new byte[length];
+            foreach (byte[] packet in received.FindAll(p => p[0] == cmd))
+            {
+                int offset = ((packet[1] & 0x80) != 0 ? 0 : packet[1]) * 62;
+                Array.Copy(packet, 2, data, offset, Math.Max(0, Math.Min(62, length - offset)));
+            }
+            return data;
+        }
+
         public string FirmwareFile(string folder, uint pid)
         {
             return wanisharetoall.get_wholdfilenameinDirectory(folder, (pid & 0xFFFFFFF0).ToString("X8"));

@@ -92,7 +92,7 @@ namespace LanreTraExample
             link.received.Clear();
             device.usbDevice.driver_get_device_buttons();
             ok &= link.Settle();
-            byte[] read = Collect(link.received, 0x46, 130);
+            byte[] read = link.Read(0x46, 130);
             Console.WriteLine("  buttons written:   " + wanisharetoall.ToHexString(written));
             Console.WriteLine("  buttons read back: " + wanisharetoall.ToHexString(read));
             Console.WriteLine("  equal: " + written.SequenceEqual(read));
@@ -125,18 +125,6 @@ namespace LanreTraExample
         static void PrintInfo(wanisharetoall.this_info_t info)
         {
             Console.WriteLine("  PID {0:X8}, version {1}, MAC {2}, name \"{3}\", battery {4}", info.pid, info.version, info.mac, info.name, info.batteryValue);
-        }
-
-        // The setting's bytes, put together from the packets of one read
-        static byte[] Collect(System.Collections.Generic.List<byte[]> packets, byte cmd, int length)
-        {
-            byte[] data = new byte[length];
-            foreach (byte[] packet in packets.Where(p => p[0] == cmd))
-            {
-                int offset = ((packet[1] & 0x80) != 0 ? 0 : packet[1]) * 62;
-                Array.Copy(packet, 2, data, offset, Math.Max(0, Math.Min(62, length - offset)));
-            }
-            return data;
         }
     }
 }
