@@ -123,6 +123,27 @@ namespace FirmwareUpdateApp.Tests
         }
 
         [Fact]
+        public void WirelessMouseBehindTheDongleDoesNotHoldTheUpdateOpen()
+        {
+            CUsbEvents usb = Plug("1915:0728");
+            RunUntilAsked(usb);
+            // the dongle reports its wireless mouse (logical device 2) at version 1.00
+            byte[] packet = new byte[64];
+            packet[0] = 0x40;
+            packet[2] = 0x80 | 26;
+            BitConverter.GetBytes(1969u).CopyTo(packet, 4);
+            packet[9] = 0x01;
+            packet[63] = jalroRio.wanisharetoall.getPacketCrc(packet, 64);
+            byte[] report = new byte[65];
+            packet.CopyTo(report, 1);
+            usb.dongle4KUsbPort_App.DataRecieved(report);
+            usb.startAutoUpdate();
+            RunUntilCurrent(usb);
+
+            Assert.Contains("3. Mouse's version:1.00,The latest version: 1.02", usb.msgInfo);
+        }
+
+        [Fact]
         public void MouseOnItsDfuPortIsUpdated()
         {
             CUsbEvents usb = Plug("1915:0826");

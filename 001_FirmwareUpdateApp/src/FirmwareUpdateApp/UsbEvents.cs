@@ -316,7 +316,7 @@ namespace FirmwareUpdateApp
             {
                 showMsg += showIndex++ + ". Mouse's version:" + wanisharetoall.get_bcmVersionString((ushort)norsarioDongle.wirelessDeviceMcu1Info.version) + ",";
                 showMsg += "The latest version: " + wanisharetoall.get_bcmVersionString((ushort)deviceMcu1HexInfo.app_version) + "\n\r";
-                if (norsarioDongle.wirelessDeviceMcu1Info.version != deviceMcu1HexInfo.app_version)
+                if (wanidef.WIRELESS_UPDATE_ENABLE && norsarioDongle.wirelessDeviceMcu1Info.version != deviceMcu1HexInfo.app_version)
                 {
                     finishFlag = false;
                 }
@@ -336,7 +336,7 @@ namespace FirmwareUpdateApp
             {
                 showMsg += showIndex++ + ". Mouse's version:" + wanisharetoall.get_bcmVersionString((ushort)norsarioNorDongle.wirelessDeviceMcu1Info.version) + ",";
                 showMsg += "The latest version: " + wanisharetoall.get_bcmVersionString((ushort)deviceMcu1HexInfo.app_version) + "\n\r";
-                if (norsarioNorDongle.wirelessDeviceMcu1Info.version != deviceMcu1HexInfo.app_version)
+                if (wanidef.WIRELESS_UPDATE_ENABLE && norsarioNorDongle.wirelessDeviceMcu1Info.version != deviceMcu1HexInfo.app_version)
                 {
                     finishFlag = false;
                 }
@@ -825,7 +825,7 @@ namespace FirmwareUpdateApp
             else if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_DONGLE)
             {
                 //dongle mcu1
-                if (norsarioDongle.mcu1Info.dfumode)
+                if (currentDfuDongleFLag && norsarioDongle.mcu1Info.dfumode)
                 {
                     if (updateDeviceType == wanidef.update_device_t.UPDATE_DEVICE_IS_NONE)
                     {
@@ -838,7 +838,7 @@ namespace FirmwareUpdateApp
                     }
                 }
 
-                if (norsarioDongle.mcu2Info.pid != 0)
+                if (currentDfuDongleFLag && norsarioDongle.mcu2Info.pid != 0)
                 {
                     if (norsarioDongle.mcu2Info.dfumode || (norsarioDongle.mcu2Info.version != dongleMcu2HexInfo.app_version))
                     {
@@ -854,7 +854,7 @@ namespace FirmwareUpdateApp
                         }
                     }
                 }
-                if (norsarioDongle.mcu1Info.pid != 0)
+                if (currentDfuDongleFLag && norsarioDongle.mcu1Info.pid != 0)
                 {
                     if (norsarioDongle.mcu1Info.version != dongleMcu1HexInfo.app_version)
                     {
@@ -871,7 +871,7 @@ namespace FirmwareUpdateApp
                 }
 
                 //norDongle
-                if (norsarioNorDongle.mcu1Info.dfumode)
+                if (!currentDfuDongleFLag && norsarioNorDongle.mcu1Info.dfumode)
                 {
                     if (updateDeviceType == wanidef.update_device_t.UPDATE_DEVICE_IS_NONE)
                     {
@@ -883,7 +883,7 @@ namespace FirmwareUpdateApp
                         }
                     }
                 }
-                if (norsarioNorDongle.mcu1Info.pid != 0)
+                if (!currentDfuDongleFLag && norsarioNorDongle.mcu1Info.pid != 0)
                 {
                     if (norsarioNorDongle.mcu1Info.version != norDongleMcu1HexInfo.app_version)
                     {
