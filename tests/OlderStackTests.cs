@@ -66,6 +66,10 @@ namespace FirmwareUpdateApp.Tests
             Step(() => UpdateDevice(link.FirmwareFile(folder, link.device.Info.pid)), 1005);
             int start = link.events.IndexOf(1003);
             Assert.True(start >= 0 && start < link.events.IndexOf(1004) && link.events.LastIndexOf(1004) < link.events.IndexOf(1005));
+            // the page's last data packet, and only that one, carries the end flag
+            var writes = link.sent.Where(packet => packet[0] == 0x06 && (packet[1] & 0x7F) == 0x08).ToList();
+            var ends = writes.Where(packet => (packet[1] & 0x80) != 0).Select(packet => packet[2] | packet[3] << 8).Distinct();
+            Assert.Equal(new[] { writes.Max(packet => packet[2] | packet[3] << 8) }, ends);
 
             Step(link.device.start_ReadInfo, 101);
             Assert.Equal("1.2.0", link.device.Info.version);
@@ -86,7 +90,8 @@ namespace FirmwareUpdateApp.Tests
         {
             Step(link.dongle.start_ReadInfo, 201);
             string file = link.FirmwareFile(folder, link.dongle.Info.pid);
-            Step(() => link.dongle.start_usbDongleUpdate(file, wanisharetoall.open_strfile(file)), 1005);
+            string windowsPath = "C:\\Firmware\\" + Path.GetFileName(file);
+            Step(() => link.dongle.start_usbDongleUpdate(windowsPath, wanisharetoall.open_strfile(file)), 1005);
 
             uint[] pages = link.sent.Where(packet => packet[0] == 0x06 && packet[1] == 0x07)
                 .Select(packet => BitConverter.ToUInt32(packet, 7)).Distinct().ToArray();
@@ -127,6 +132,11 @@ namespace FirmwareUpdateApp.Tests
             link.device.usbDevice.driver_open_Device(link.device.usbDevice.Info, 62, 10, 2);
             Assert.True(link.Settle());
             Assert.Contains(link.received, packet => packet[0] == 0x43);
+
+            // a device command queued after the driver commands goes on the device channel (0x08)
+            link.sent.Clear();
+            link.device.usbDevice.add_TxData(pelbenix.norsarioDevice.DEVICE_CMD_T.DEVICE_INFO_NAME_CMD, 0, new byte[0]);
+            Assert.Equal(new byte[] { 0x08, 10, 0x06 }, link.sent[0].Take(3));
         }
 
         [Fact]
@@ -137,8 +147,6 @@ namespace FirmwareUpdateApp.Tests
             {
                 buttons[i] = (byte)i;
             }
-            link.device.usbDevice.driver_update_device_buttons(0, "");
-            Assert.True(link.Settle());
             link.device.usbDevice.driver_update_device_buttons(0, wanisharetoall.ToHexString(buttons));
             Assert.True(link.Settle());
             link.received.Clear();

@@ -77,7 +77,6 @@ namespace LanreTraExample
             ok &= link.Settle();
 
             Console.WriteLine("L7: mouse settings");
-            // the first buttons write puts the library's default layout, the next one the caller's
             byte[] written = new byte[130];
             written[1] = 0x01;
             for (int i = 0; i < 16; i++)
@@ -85,8 +84,6 @@ namespace LanreTraExample
                 written[2 + i * 8] = 0x02;
                 written[3 + i * 8] = (byte)(i + 1);
             }
-            device.usbDevice.driver_update_device_buttons(0, "");
-            ok &= link.Settle();
             device.usbDevice.driver_update_device_buttons(0, wanisharetoall.ToHexString(written));
             ok &= link.Settle();
             link.received.Clear();

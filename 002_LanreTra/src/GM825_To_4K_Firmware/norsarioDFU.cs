@@ -163,7 +163,7 @@ namespace cyvoVik
             bool retdata = false;
             uint PIDnew = PID & 0xFFFFFFF0;
             string filename = filefullname.Substring(filefullname.LastIndexOf('\\') + 1);
-            filename = filefullname.Substring(filefullname.LastIndexOf('/') + 1);
+            filename = filename.Substring(filename.LastIndexOf('/') + 1);
 
             if (filename.Length != 32)
             {
@@ -620,7 +620,7 @@ namespace cyvoVik
             {
                 UInt32 arrayIndex = freaddr - startAddress;
                 byte endMs = 0x00;
-                if (arrayIndex + bagsize >= endAddress)
+                if (freaddr + bagsize >= endAddress)
                 {
                     endMs = 0x80;
                 }

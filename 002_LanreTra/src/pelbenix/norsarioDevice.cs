@@ -392,6 +392,7 @@ namespace pelbenix
         {
             if (tx_pengding.txpengdingFlag == false)
             {
+                tx_pengding.type = 0;
                 tx_pengding.txpengdingFlag = true;
                 tx_pengding.txData = txdata;
                 tx_pengding.length = txdata.Length;
@@ -743,7 +744,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_BUTTON_DATA || strData == "")
+            if (strData == "")
             {
                 strData = "00010100040000000000";
             }
@@ -757,7 +758,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_BUTTONS_DATA || strData == "")
+            if (strData == "")
             {
                 strData = "0001060000000000000002020000000000000204000000000000020800000000000002100000000000000A08000000000000060000000000000003FF000000000000020100000000000002020000000000000204000000000000020800000000000002100000000000000A08000000000000030100000000000003FF000000000000";
             }
@@ -771,7 +772,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_PERFORMANCE_DATA || strData == "")
+            if (strData == "")
             {
                 strData = "0002FFFF9001900120032003B004B0044006" +
                             "4006800C800C401F401F384A384A" +
@@ -787,7 +788,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_LIGHTING_DATA || strData == "")
+            if (strData == "")
             {
                 strData = "000206FF0200FFFF0000FF8000FFFF0000FF" +
                             "0000FFFF0000FFFF00FF";
@@ -802,7 +803,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_MACRO_DATA || strData == "")
+            if (strData == "")
             {
                 strData = "000000646162000000000000000000000000000000000000000000000000000000000000000884040A0004040A0002FE0A0005CE0A0084050A0004050A0087020A0007020A00000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000000";
             }
@@ -816,7 +817,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_MACRO_NAME || strData == "")
+            if (strData == "")
             {
                 strData = "宏定义1";
             }
@@ -835,7 +836,7 @@ namespace pelbenix
             driver_open(2, profile);
             stop_FindDevices();
             reTxProcessTimer_Start();
-            if (driver_data.tx_last_step != DEVICE_STEP_T.DRIVER_UPDATE_PROFILES_NAME || strData == "")
+            if (strData == "")
             {
                 strData = "配置1";
             }
