@@ -42,7 +42,7 @@ namespace FirmwareUpdateApp.Tests
             Assert.True(hex.readHexFromRc(device.mcu1Info.pid));
             hex.hexfileData[60] ^= 0xFF;   // the bootloader's CRC no longer matches its data
             Assert.True(device.start_mcu1DFU(ref hex));
-            Pump(received, device, () => codes.Contains(17));
+            Pump(received, device, () => codes.Contains((int)jalroRio.wanidef.EVENTCODE.DFU_FAIL_EVENT));
             Thread.Sleep(100);
             while (received.Count > 0)
             {

@@ -41,8 +41,8 @@ namespace FirmwareUpdateApp.Tests
             dfu.usbTxDataCallback += delegate { sent++; };
             dfu.onEventsCallBack += delegate (int code, int type, string text) { eventCode = code; };
 
-            Assert.False(dfu.dfu_Start(1969u, hex, 59, 1));
-            Assert.Equal(11, eventCode);
+            Assert.False(dfu.dfu_Start(1969u, hex, wanidef.USBDONGLEPACKKET_MAXSIZE, (int)wanidef.target_type_t.IS_USB_DONGLE_MCU1));
+            Assert.Equal((int)wanidef.EVENTCODE.DFU_HEXERROR_EVENT, eventCode);
             Assert.Equal(0, sent);
         }
 

@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using cyvoVik;
 using jalroRio;
 using LanreTraExample;
+using pelbenix;
 using Xunit;
 
 namespace FirmwareUpdateApp.Tests
@@ -50,7 +52,7 @@ namespace FirmwareUpdateApp.Tests
         [Fact]
         public void WiredDeviceInfoIsRead()
         {
-            Step(link.device.start_ReadInfo, 101);
+            Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
 
             Assert.Equal(0x1A51u, link.device.Info.pid);
             Assert.Equal("1.0.0", link.device.Info.version);
@@ -62,23 +64,23 @@ namespace FirmwareUpdateApp.Tests
         [Fact]
         public void WiredDeviceUpdateStartsProgressesAndEnds()
         {
-            Step(link.device.start_ReadInfo, 101);
-            Step(() => UpdateDevice(link.FirmwareFile(folder, link.device.Info.pid)), 1005);
-            int start = link.events.IndexOf(1003);
-            Assert.True(start >= 0 && start < link.events.IndexOf(1004) && link.events.LastIndexOf(1004) < link.events.IndexOf(1005));
+            Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
+            Step(() => UpdateDevice(link.FirmwareFile(folder, link.device.Info.pid)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
+            int start = link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_START_EVENT);
+            Assert.True(start >= 0 && start < link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_STEP_EVENT) && link.events.LastIndexOf((int)norsarioDFU.EVENTCODE.DFU_STEP_EVENT) < link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_END_EVENT));
             // the page's last data packet, and only that one, carries the end flag
             var writes = link.sent.Where(packet => packet[0] == 0x06 && (packet[1] & 0x7F) == 0x08).ToList();
             var ends = writes.Where(packet => (packet[1] & 0x80) != 0).Select(packet => packet[2] | packet[3] << 8).Distinct();
             Assert.Equal(new[] { writes.Max(packet => packet[2] | packet[3] << 8) }, ends);
 
-            Step(link.device.start_ReadInfo, 101);
+            Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             Assert.Equal("1.2.0", link.device.Info.version);
         }
 
         [Fact]
         public void DongleInfoIsReadWithThePairedDevicesPid()
         {
-            Step(link.dongle.start_ReadInfo, 201);
+            Step(link.dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
 
             Assert.Equal(0x1A61u, link.dongle.Info.pid);
             Assert.Equal("1.0.0", link.dongle.Info.version);
@@ -88,45 +90,45 @@ namespace FirmwareUpdateApp.Tests
         [Fact]
         public void DongleUpdateWritesItsFirstPageLast()
         {
-            Step(link.dongle.start_ReadInfo, 201);
+            Step(link.dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             string file = link.FirmwareFile(folder, link.dongle.Info.pid);
             string windowsPath = "C:\\Firmware\\" + Path.GetFileName(file);
-            Step(() => link.dongle.start_usbDongleUpdate(windowsPath, wanisharetoall.open_strfile(file)), 1005);
+            Step(() => link.dongle.start_usbDongleUpdate(windowsPath, wanisharetoall.open_strfile(file)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
 
             uint[] pages = link.sent.Where(packet => packet[0] == 0x06 && packet[1] == 0x07)
                 .Select(packet => BitConverter.ToUInt32(packet, 7)).Distinct().ToArray();
             Assert.Equal(new uint[] { 0x1400, 0x1000 }, pages);
-            Step(link.dongle.start_ReadInfo, 201);
+            Step(link.dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             Assert.Equal("1.2.0", link.dongle.Info.version);
         }
 
         [Fact]
         public void PairedWirelessDeviceIsUpdatedThroughTheDongle()
         {
-            Step(link.dongle.start_ReadInfo, 201);
+            Step(link.dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             link.onEvent = delegate (int code, int type, string text)
             {
-                if (code == 202)
+                if (code == (int)PelbeNixDongle.EVENTCODE.SET_USB_INTO_DFU_EVNET)
                 {
                     string file = link.FirmwareFile(folder, link.dongle.Info.device_pid);
                     link.dongle.start_wirelessDeviceUpdate(link.dongle.Info.device_pid, file, wanisharetoall.open_strfile(file), link.dongle.wireless_dfu_mac);
                 }
             };
-            Step(() => link.dongle.start_to_requestDFU(1), 1005);
+            Step(() => link.dongle.start_to_requestDFU(1), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
 
             Assert.True(Sent(0x0A, 0x0F));
             string found = null;
             link.onEvent = delegate (int code, int type, string text) { found = text; };
-            Step(link.dongle.wirelessDevice.start_FindDevices, 301);
+            Step(link.dongle.wirelessDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             Assert.Equal("2#5#00001A71#E47A2C0171#1.2.0#90", found);
         }
 
         [Fact]
         public void DevicesAreFoundAndTheDriverPipeOpens()
         {
-            Step(link.device.usbDevice.start_FindDevices, 301);
+            Step(link.device.usbDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             link.device.usbDevice.stop_FindDevices();
-            Step(link.device.usbDevice.driver_start_FindDevices, 301);
+            Step(link.device.usbDevice.driver_start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             Assert.Equal("E47A2C0151", link.device.usbDevice.Info.mac);
 
             link.device.usbDevice.driver_open_Device(link.device.usbDevice.Info, 62, 10, 2);
@@ -153,13 +155,13 @@ namespace FirmwareUpdateApp.Tests
             link.device.usbDevice.driver_get_device_buttons();
             Assert.True(link.Settle());
 
-            Assert.Equal(buttons, link.Read(0x46, 130));
+            Assert.Equal(buttons, link.Read((byte)norsarioDevice.DEVICE_CMD_T.BUTTONS_DATA_ACK, 130));
         }
 
         [Fact]
         public void FileRefusedForItsNamePidOrMd5RaisesEvent1001AndSendsNothing()
         {
-            Step(link.device.start_ReadInfo, 101);
+            Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             string good = link.FirmwareFile(folder, link.device.Info.pid);
             string text = wanisharetoall.open_strfile(good);
             string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
@@ -175,7 +177,7 @@ namespace FirmwareUpdateApp.Tests
             foreach (string file in refused)
             {
                 link.sent.Clear();
-                Step(() => Assert.False(link.device.start_usbDeviceUpdate(file, wanisharetoall.open_strfile(file))), 1001);
+                Step(() => Assert.False(link.device.start_usbDeviceUpdate(file, wanisharetoall.open_strfile(file))), (int)norsarioDFU.EVENTCODE.DFU_HEXERROR_EVENT);
                 link.Pump(() => false, 300);
                 Assert.DoesNotContain(link.sent, packet => packet[0] == 0x06);
             }
@@ -185,7 +187,7 @@ namespace FirmwareUpdateApp.Tests
         [Fact]
         public void CrcAnswerThatDoesNotMatchStopsTheUpdateAtTheCheck()
         {
-            Step(link.device.start_ReadInfo, 101);
+            Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             string good = link.FirmwareFile(folder, link.device.Info.pid);
             string name = Path.GetFileName(good);
             string text = wanisharetoall.open_strfile(good);
@@ -200,7 +202,7 @@ namespace FirmwareUpdateApp.Tests
             link.Pump(() => false, 1500);
 
             Assert.False(Sent(0x06, 0x0F));
-            Assert.DoesNotContain(1005, link.events);
+            Assert.DoesNotContain((int)norsarioDFU.EVENTCODE.DFU_END_EVENT, link.events);
             Directory.Delete(temp, true);
         }
     }

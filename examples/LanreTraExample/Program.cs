@@ -7,6 +7,7 @@ using System;
 using System.Linq;
 using jalroRio;
 using pelbenix;
+using cyvoVik;
 
 namespace LanreTraExample
 {
@@ -21,7 +22,7 @@ namespace LanreTraExample
             string progress = "";
             link.onEvent = delegate (int code, int type, string text)
             {
-                if (code == (int)cyvoVik.norsarioDFU.EVENTCODE.DFU_STEP_EVENT)
+                if (code == (int)norsarioDFU.EVENTCODE.DFU_STEP_EVENT)
                 {
                     progress += text + "% ";
                     return;
@@ -36,43 +37,43 @@ namespace LanreTraExample
             bool ok = true;
 
             Console.WriteLine("L1: wired device info");
-            ok &= Step(link, device.start_ReadInfo, 101);
+            ok &= Step(link, device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(device.Info);
 
             Console.WriteLine("L2: wired device update");
             string deviceFile = link.FirmwareFile(folder, device.Info.pid);
-            ok &= Step(link, () => device.start_usbDeviceUpdate(deviceFile, wanisharetoall.open_strfile(deviceFile)), 1005);
+            ok &= Step(link, () => device.start_usbDeviceUpdate(deviceFile, wanisharetoall.open_strfile(deviceFile)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             Console.WriteLine("  progress: " + progress);
-            ok &= Step(link, device.start_ReadInfo, 101);
+            ok &= Step(link, device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(device.Info);
             string otherFile = link.FirmwareFile(folder, 0x1A60);
             Console.WriteLine("  a file for another PID:");
-            ok &= Step(link, () => device.start_usbDeviceUpdate(otherFile, wanisharetoall.open_strfile(otherFile)), 1001);
+            ok &= Step(link, () => device.start_usbDeviceUpdate(otherFile, wanisharetoall.open_strfile(otherFile)), (int)norsarioDFU.EVENTCODE.DFU_HEXERROR_EVENT);
 
             Console.WriteLine("L3: dongle info");
-            ok &= Step(link, dongle.start_ReadInfo, 201);
+            ok &= Step(link, dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(dongle.Info);
             Console.WriteLine("  paired device PID {0:X8}", dongle.Info.device_pid);
 
             Console.WriteLine("L4: dongle update");
             string dongleFile = link.FirmwareFile(folder, dongle.Info.pid);
             progress = "";
-            ok &= Step(link, () => dongle.start_usbDongleUpdate(dongleFile, wanisharetoall.open_strfile(dongleFile)), 1005);
+            ok &= Step(link, () => dongle.start_usbDongleUpdate(dongleFile, wanisharetoall.open_strfile(dongleFile)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             Console.WriteLine("  progress: " + progress);
-            ok &= Step(link, dongle.start_ReadInfo, 201);
+            ok &= Step(link, dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(dongle.Info);
 
             Console.WriteLine("L5: paired wireless device update through the dongle");
             progress = "";
-            ok &= Step(link, () => dongle.start_to_requestDFU(1), 1005);
+            ok &= Step(link, () => dongle.start_to_requestDFU(1), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             Console.WriteLine("  progress: " + progress);
-            ok &= Step(link, dongle.wirelessDevice.start_FindDevices, 301);
+            ok &= Step(link, dongle.wirelessDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             dongle.wirelessDevice.stop_FindDevices();
 
             Console.WriteLine("L6: find devices, open the driver pipe");
-            ok &= Step(link, device.usbDevice.start_FindDevices, 301);
+            ok &= Step(link, device.usbDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             device.usbDevice.stop_FindDevices();
-            ok &= Step(link, device.usbDevice.driver_start_FindDevices, 301);
+            ok &= Step(link, device.usbDevice.driver_start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             device.usbDevice.driver_open_Device(device.usbDevice.Info, 62, 10, 2);
             ok &= link.Settle();
 
@@ -89,7 +90,7 @@ namespace LanreTraExample
             link.received.Clear();
             device.usbDevice.driver_get_device_buttons();
             ok &= link.Settle();
-            byte[] read = link.Read(0x46, 130);
+            byte[] read = link.Read((byte)norsarioDevice.DEVICE_CMD_T.BUTTONS_DATA_ACK, 130);
             Console.WriteLine("  buttons written:   " + wanisharetoall.ToHexString(written));
             Console.WriteLine("  buttons read back: " + wanisharetoall.ToHexString(read));
             Console.WriteLine("  equal: " + written.SequenceEqual(read));

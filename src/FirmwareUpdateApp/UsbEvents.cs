@@ -142,10 +142,10 @@ namespace FirmwareUpdateApp
             msgInfo = "Alex";
             barUpdateFlag = true;
             barStep = 0;
-            norsarioMcu1Hex.loadHexFileInfo(1968u, ref deviceMcu1HexInfo);
-            norsarioMcu1Hex.loadHexFileInfo(2000u, ref dongleMcu1HexInfo);
-            norsarioMcu1Hex.loadHexFileInfo(2016u, ref dongleMcu2HexInfo);
-            norsarioMcu1Hex.loadHexFileInfo(1984u, ref norDongleMcu1HexInfo);
+            norsarioMcu1Hex.loadHexFileInfo(wanidef.DEVICE_MCU1_PID, ref deviceMcu1HexInfo);
+            norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE_MCU1_PID, ref dongleMcu1HexInfo);
+            norsarioMcu1Hex.loadHexFileInfo(wanidef.DONGLE_MCU2_PID, ref dongleMcu2HexInfo);
+            norsarioMcu1Hex.loadHexFileInfo(wanidef.NORDONGLE_PID, ref norDongleMcu1HexInfo);
 
 
             updateSelectType = wanidef.update_type_t.UPDATE_TYPE_IS_NONE;
@@ -156,22 +156,22 @@ namespace FirmwareUpdateApp
 
             print_log("");
 
-            deviceUsbPort_App.VendorId = 0x1915;
-            deviceUsbPort_App.ProductId = 0x726;
+            deviceUsbPort_App.VendorId = wanidef.DEVICE_MCU1_USB_VID;
+            deviceUsbPort_App.ProductId = wanidef.DEVICE_MCU1_USB_PID;
             deviceUsbPort_App.DFU_Flag = true;
             deviceUsbPort_App.isDongle_Flag = false;
-            deviceUsbPort_App.PreferredInterface = 3;
+            deviceUsbPort_App.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             deviceLib_App = new nRFReadyDongle(deviceUsbPort_App);
             deviceLib_App.Connected += new EventHandler(OnDeviceAppConnectedCallback);
             deviceLib_App.Disconnected += new EventHandler(OnDeviceAppRemovedCallback);
             deviceLib_App.On_usbDataReceive += new EventHandler(OnDeviceRxDataCallback);
 
 
-            deviceUsbPort_Dfu.VendorId = 0x1915;
-            deviceUsbPort_Dfu.ProductId = 0x826;
+            deviceUsbPort_Dfu.VendorId = wanidef.DEVICE_MCU1_DFUUSB_VID;
+            deviceUsbPort_Dfu.ProductId = wanidef.DEVICE_MCU1_DFUUSB_PID;
             deviceUsbPort_Dfu.DFU_Flag = true;
             deviceUsbPort_Dfu.isDongle_Flag = false;
-            deviceUsbPort_Dfu.PreferredInterface = 3;
+            deviceUsbPort_Dfu.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             deviceLib_Dfu = new nRFReadyDongle(deviceUsbPort_Dfu);
             deviceLib_Dfu.Connected += new EventHandler(OnDeviceDfuConnectedCallback);
             deviceLib_Dfu.Disconnected += new EventHandler(OnDeviceDfuRemovedCallback);
@@ -183,22 +183,22 @@ namespace FirmwareUpdateApp
             norsarioDevice.eventsCallBack += new CNorsarioDevice.onEventsCallBack_T(OnEventsCallBack);
 
             /////////////////4K模式DONGLE////////////////
-            dongle4KUsbPort_App.VendorId = 0x1915;
-            dongle4KUsbPort_App.ProductId = 0x728;
+            dongle4KUsbPort_App.VendorId = wanidef.DONGLE_MCU1_USB_VID;
+            dongle4KUsbPort_App.ProductId = wanidef.DONGLE_MCU1_USB_PID;
             dongle4KUsbPort_App.DFU_Flag = true;
             dongle4KUsbPort_App.isDongle_Flag = true;
-            dongle4KUsbPort_App.PreferredInterface = 3;
+            dongle4KUsbPort_App.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             dongle4KLib_App = new nRFReadyDongle(dongle4KUsbPort_App);
             dongle4KLib_App.Connected += new EventHandler(OnDongle4KConnectedCallback);
             dongle4KLib_App.Disconnected += new EventHandler(OnDongle4KRemovedCallback);
             dongle4KLib_App.On_usbDataReceive += new EventHandler(OnDongle4KRxDataCallback);
 
 
-            dongle4KUSBPort_Dfu.VendorId = 0x1915;
-            dongle4KUSBPort_Dfu.ProductId = 0x828;
+            dongle4KUSBPort_Dfu.VendorId = wanidef.DONGLE_MCU1_DFUUSB_VID;
+            dongle4KUSBPort_Dfu.ProductId = wanidef.DONGLE_MCU1_DFUUSB_PID;
             dongle4KUSBPort_Dfu.DFU_Flag = true;
             dongle4KUSBPort_Dfu.isDongle_Flag = true;
-            dongle4KUSBPort_Dfu.PreferredInterface = 3;
+            dongle4KUSBPort_Dfu.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             dongle4KLib_DFU = new nRFReadyDongle(dongle4KUSBPort_Dfu);
             dongle4KLib_DFU.Connected += new EventHandler(OnDongle4KDfuConnectedCallback);
             dongle4KLib_DFU.Disconnected += new EventHandler(OnDongle4KDfuRemovedCallback);
@@ -210,22 +210,22 @@ namespace FirmwareUpdateApp
             norsarioDongle.eventsCallBack += new CNorsarioDongle.onEventsCallBack_T(OnEventsCallBack);
 
             /////////////1K模式DONGLE////////////////
-            dongle1KUsbPort_App.VendorId = 0x1915;
-            dongle1KUsbPort_App.ProductId = 0x727;
+            dongle1KUsbPort_App.VendorId = wanidef.NORDONGLE_MCU1_USB_VID;
+            dongle1KUsbPort_App.ProductId = wanidef.NORDONGLE_MCU1_USB_PID;
             dongle1KUsbPort_App.DFU_Flag = true;
             dongle1KUsbPort_App.isDongle_Flag = true;
-            dongle1KUsbPort_App.PreferredInterface = 3;
+            dongle1KUsbPort_App.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             dongle1KLib_App = new nRFReadyDongle(dongle1KUsbPort_App);
             dongle1KLib_App.Connected += new EventHandler(OnNorDongle1KConnectedCallback);
             dongle1KLib_App.Disconnected += new EventHandler(OnNorDongle1KRemovedCallback);
             dongle1KLib_App.On_usbDataReceive += new EventHandler(OnNorDongle1KRxDataCallback);
 
 
-            dongle1KUSBPort_Dfu.VendorId = 0x1915;
-            dongle1KUSBPort_Dfu.ProductId = 0x827;
+            dongle1KUSBPort_Dfu.VendorId = wanidef.NORDONGLE_MCU1_DFUUSB_VID;
+            dongle1KUSBPort_Dfu.ProductId = wanidef.NORDONGLE_MCU1_DFUUSB_PID;
             dongle1KUSBPort_Dfu.DFU_Flag = true;
             dongle1KUSBPort_Dfu.isDongle_Flag = true;
-            dongle1KUSBPort_Dfu.PreferredInterface = 3;
+            dongle1KUSBPort_Dfu.PreferredInterface = wanidef.USB_DATA_INTERFACE;
             dongle1KLib_DFU = new nRFReadyDongle(dongle1KUSBPort_Dfu);
             dongle1KLib_DFU.Connected += new EventHandler(OnNorDongle1KDfuConnectedCallback);
             dongle1KLib_DFU.Disconnected += new EventHandler(OnNorDongle1KDfuRemovedCallback);
@@ -418,7 +418,7 @@ namespace FirmwareUpdateApp
         {
             switch (eventsCode)
             {
-                case 3:
+                case (int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT:
                     if (norsarioDongle.mcu1Info.dfumode)
                     {
                         FirmwareUpdateProcess();
@@ -430,7 +430,7 @@ namespace FirmwareUpdateApp
                     print_log("");
                     break;
 
-                case 13:
+                case (int)wanidef.EVENTCODE.DFU_START_EVENT:
                     if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
                     {
                         if (eventsMessage == "4")
@@ -463,15 +463,15 @@ namespace FirmwareUpdateApp
                     }
                     print_log("");
                     break;
-                case 14:
+                case (int)wanidef.EVENTCODE.DFU_UPDATING_EVENT:
                     string[] codetype = eventsMessage.Split(new char[] { '#' });
                     dfu_updating_Codetype = int.Parse(codetype[0]);
                     print_log("");
                     break;
-                case 15:
+                case (int)wanidef.EVENTCODE.DFU_STEP_EVENT:
                     setBarPos(int.Parse(eventsMessage));
                     break;
-                case 16:
+                case (int)wanidef.EVENTCODE.DFU_END_EVENT:
                     dfu_updating_Codetype = 0;
                     string[] strArray = eventsMessage.Split(new char[] { '#' });
                     if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
@@ -500,15 +500,15 @@ namespace FirmwareUpdateApp
                         }
                     }
                     break;
-                case 2:
+                case (int)wanidef.EVENTCODE.GET_USB_DEVICE_INFO_EVENT:
                     break;
-                case 17:
+                case (int)wanidef.EVENTCODE.DFU_FAIL_EVENT:
                     break;
-                case 18:
+                case (int)wanidef.EVENTCODE.DFU_TIMEOUT:
                     break;
-                case 19:
+                case (int)wanidef.EVENTCODE.DFU_APPVERSION:
                     break;
-                case 20:
+                case (int)wanidef.EVENTCODE.DFU_WIRELESS_INTO_DFU:
                     break;
                 default:
                     break;
@@ -1019,7 +1019,7 @@ namespace FirmwareUpdateApp
             }
             else
             {
-                barStep = (int)((long)barIndex * 100L / (long)((ulong)(barMaxNumber / 59U)));//设置升级进度条
+                barStep = (int)((long)barIndex * 100L / (long)((ulong)(barMaxNumber / wanidef.USBDONGLEPACKKET_MAXSIZE)));//设置升级进度条
             }
             barUpdateFlag = true;
         }
@@ -1045,7 +1045,7 @@ namespace FirmwareUpdateApp
             mcu1UpdateStartFlag = false;
             mcu2UpdateStartFlag = false;
 
-            if (!norsarioMcu1Hex.readHexFromData(2000u, pHexData))
+            if (!norsarioMcu1Hex.readHexFromData(wanidef.DONGLE_MCU1_PID, pHexData))
             {
                 return wanidef.CMD_STATUS_T.CMD_STATUS_BADDATA;
             }
@@ -1060,7 +1060,7 @@ namespace FirmwareUpdateApp
                     Array.Copy(pHexData, norsarioMcu1Hex.hexfileSize, pData, 0, pData.Length);
 
 
-                    if (!norsarioMcu2Hex.readHexFromData(2016u, pData))
+                    if (!norsarioMcu2Hex.readHexFromData(wanidef.DONGLE_MCU2_PID, pData))
                     {
                         return wanidef.CMD_STATUS_T.CMD_STATUS_BADDATA;
                     }
@@ -1086,7 +1086,7 @@ namespace FirmwareUpdateApp
             mcu1UpdateStartFlag = false;
             mcu2UpdateStartFlag = false;
 
-            if (!norsarioMcu1Hex.readHexFromData(1984u, pHexData))
+            if (!norsarioMcu1Hex.readHexFromData(wanidef.NORDONGLE_PID, pHexData))
             {
                 return wanidef.CMD_STATUS_T.CMD_STATUS_BADDATA;
             }
@@ -1109,7 +1109,7 @@ namespace FirmwareUpdateApp
             mcu1UpdateStartFlag = false;
             mcu2UpdateStartFlag = false;
 
-            if (!norsarioMcu1Hex.readHexFromData(1968u, pHexData))
+            if (!norsarioMcu1Hex.readHexFromData(wanidef.DEVICE_MCU1_PID, pHexData))
             {
                 return wanidef.CMD_STATUS_T.CMD_STATUS_BADDATA;
             }

@@ -183,7 +183,7 @@ namespace cyvoVik
                         {
                             byte[] txwirelessAddress = new byte[5];
                             Array.Copy(Data, 2, txwirelessAddress, 0, txwirelessAddress.Length);
-                            onEventsCallBack(20, (int)dfu_type, wanisharetoall.ToHexString(txwirelessAddress));
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_WIRELESS_INTO_DFU, (int)dfu_type, wanisharetoall.ToHexString(txwirelessAddress));
                         }
                         else if(dfu_step == dfu_step_t.DFU_START)
                         {
@@ -233,7 +233,7 @@ namespace cyvoVik
                                 loadingBar_init((int)(updateSize / flash_update_bagMaxSize));
                             }
 
-                            onEventsCallBack( 13, (int)dfu_type, hexfileType.ToString() );                            
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_START_EVENT, (int)dfu_type, hexfileType.ToString() );                            
                         }
                     }
                     else if (Data[0] == 0x06)
@@ -245,7 +245,7 @@ namespace cyvoVik
                             flash_dfu_appRngCheck[2] = (byte)((Data[5] + Data[4]) ^ Data[2]);
                             flash_dfu_appRngCheck[3] = (byte)((Data[4] + Data[5]) ^ Data[1]);
                             dfu_step = dfu_step_t.DFU_APP_UPDATING;
-                            onEventsCallBack(14, (int)dfu_type, "1#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version));
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, "1#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version));
                         }
                     }
                     else if (Data[0] == 0x07)
@@ -257,7 +257,7 @@ namespace cyvoVik
                             dfu_doneflag = true;
 
                             string str1 = "1#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version);
-                            onEventsCallBack(16, (int)dfu_type,str1+"#"+hexfileType.ToString());
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_END_EVENT, (int)dfu_type,str1+"#"+hexfileType.ToString());
                         }
                     }
                     else if (Data[0] == 0x03)
@@ -265,7 +265,7 @@ namespace cyvoVik
                         if (dfu_step == dfu_step_t.DFU_SOFTDEVICE_START)
                         {
                             dfu_step = dfu_step_t.DFU_SOFTDEVICE_UPDATING;
-                            onEventsCallBack(14, (int)dfu_type, "2#" + wanisharetoall.get_versionString((ushort)hexFileHeadInfo.sd_version));
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, "2#" + wanisharetoall.get_versionString((ushort)hexFileHeadInfo.sd_version));
                         }
                     }
                     else if (Data[0] == 0x04)
@@ -278,7 +278,7 @@ namespace cyvoVik
                             flash_dfu_bootRngCheck[3] = (byte)((Data[4] + Data[5]) ^ Data[1]);
                             dfu_step = dfu_step_t.DFU_BOOTLOADER_UPDATING;
 
-                            onEventsCallBack(14, (int)dfu_type, "3#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version));
+                            onEventsCallBack((int)wanidef.EVENTCODE.DFU_UPDATING_EVENT, (int)dfu_type, "3#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version));
                         }
                     }
                     else if(Data[0] == 0x05)
@@ -291,11 +291,11 @@ namespace cyvoVik
                                 dfu_step = dfu_step_t.DFU_START;
 
                                 string str1 = "2#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version);
-                                onEventsCallBack(16, (int)dfu_type, str1+"#"+hexfileType.ToString());
+                                onEventsCallBack((int)wanidef.EVENTCODE.DFU_END_EVENT, (int)dfu_type, str1+"#"+hexfileType.ToString());
                             }
                             else if (Data[1] == 0x04)     //DFU BL FAIL
                             {
-                                onEventsCallBack(17, (int)dfu_type, "DFU_BOOTLOADER Faile");
+                                onEventsCallBack((int)wanidef.EVENTCODE.DFU_FAIL_EVENT, (int)dfu_type, "DFU_BOOTLOADER Faile");
                             }
                         }
                     }
@@ -429,7 +429,7 @@ namespace cyvoVik
                     return true;
                 }
             }
-            onEventsCallBack(11, (int)dfu_type, "");
+            onEventsCallBack((int)wanidef.EVENTCODE.DFU_HEXERROR_EVENT, (int)dfu_type, "");
             return false;
         }
 
@@ -451,7 +451,7 @@ namespace cyvoVik
                     return true;
                 }
             }
-            onEventsCallBack(11, (int)dfu_type, "");
+            onEventsCallBack((int)wanidef.EVENTCODE.DFU_HEXERROR_EVENT, (int)dfu_type, "");
             return false;
         }
 
@@ -843,7 +843,7 @@ namespace cyvoVik
             bar_index++;
 
             int value = (bar_index * 100) / bar_max;
-            onEventsCallBack(15, value, value.ToString() );
+            onEventsCallBack((int)wanidef.EVENTCODE.DFU_STEP_EVENT, value, value.ToString() );
 
         }
 

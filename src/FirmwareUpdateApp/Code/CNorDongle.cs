@@ -225,7 +225,7 @@ namespace FirmwareUpdateApp
         {
             stop_ReadInfo();
 
-            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, 59, 1);
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, wanidef.USBDONGLEPACKKET_MAXSIZE, (int)wanidef.target_type_t.IS_USB_DONGLE_MCU1);
         }
 
         public bool start_mcu2DFU(ref CNorsarioHex norsarioHex)
@@ -379,7 +379,7 @@ namespace FirmwareUpdateApp
                     readWirelessInfoFlag = true;
                 }
 
-                eventsCallBack.Invoke(0x03, 0x01, "0");
+                eventsCallBack.Invoke((int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT, 0x01, "0");
 
                 if (readWirelessInfoFlag == true)
                 {
@@ -429,7 +429,7 @@ namespace FirmwareUpdateApp
 
                     wireless_dfu_type = 0;
 
-                    eventsCallBack.Invoke(0x04, 0x01, "0");
+                    eventsCallBack.Invoke((int)wanidef.EVENTCODE.GET_WIRELESS_INFO_EVENT, 0x01, "0");
                 }
             }
 

@@ -143,7 +143,7 @@ namespace FirmwareUpdateApp
         {
             this.stop_ReadInfo();
 
-            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, (64 - 5), 1);
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, wanidef.USBDEVICEPACKKET_MAXSIZE, 1);
         }
 
         private bool start_mcu2DFU(ref CNorsarioHex norsarioHex)
@@ -250,7 +250,7 @@ namespace FirmwareUpdateApp
                 {
                     readWirelessInfoFlag = true;
                 }
-                eventsCallBack(3, 1, "0");
+                eventsCallBack((int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT, 1, "0");
                 if (readWirelessInfoFlag)
                 {
                     this.get_wirelessInfo_request();

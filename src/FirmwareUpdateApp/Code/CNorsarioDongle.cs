@@ -192,14 +192,14 @@ namespace FirmwareUpdateApp
         {
             this.stop_ReadInfo();
 
-            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, (64 - 5), 1);
+            return mcu1Dfu.dfu_Start(mcu1Info.pid, norsarioHex, wanidef.USBDONGLEPACKKET_MAXSIZE, (int)wanidef.target_type_t.IS_USB_DONGLE_MCU1);
         }
 
         public bool start_mcu2DFU(ref CNorsarioHex norsarioHex)
         {
             this.stop_ReadInfo();
 
-            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, (64 - 5), 2);
+            return mcu2Dfu.dfu_Start(mcu2Info.pid, norsarioHex, wanidef.USBDONGLEPACKKET_MAXSIZE, (int)wanidef.target_type_t.IS_USB_DONGLE_MCU2);
         }
 
         public void stop_mcu1Dfu()
@@ -338,7 +338,7 @@ namespace FirmwareUpdateApp
                 {
                     readWirelessInfoFlag = true;
                 }
-                eventsCallBack(3, 1, "0");
+                eventsCallBack((int)wanidef.EVENTCODE.GET_USB_DONGLE_INFO_EVENT, 1, "0");
                 if (readWirelessInfoFlag)
                 {
                     this.get_wirelessInfo_request();
@@ -385,7 +385,7 @@ namespace FirmwareUpdateApp
                     wirelessDeviceMcu2Info.dfumode = ((pData[pos + 11] & 0x02) > 0);
                 }
                 wireless_dfu_type = 0;
-                eventsCallBack(4, 1, "0");
+                eventsCallBack((int)wanidef.EVENTCODE.GET_WIRELESS_INFO_EVENT, 1, "0");
             }
         }
 

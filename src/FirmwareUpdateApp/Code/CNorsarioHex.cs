@@ -21,7 +21,7 @@ namespace FirmwareUpdateApp
         {
             hexInfo.getDfuHexFileHeadInfo(hexfileData);
 
-            hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
+            hexfileSize = wanidef.HEX_HEAD_SIZE + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
 
             if ( ((pid & 0xFFFFFFF0)== hexInfo.hexPID) && check_hexFile(hexfileData, hexfileSize))
             {
@@ -40,7 +40,7 @@ namespace FirmwareUpdateApp
 
         public bool check_hexFile(byte[] hexdata, int fileSize)
         {
-            if (hexdata == null || fileSize <= 74 || fileSize > hexdata.Length)
+            if (hexdata == null || fileSize <= wanidef.HEX_HEAD_SIZE || fileSize > hexdata.Length)
             {
                 return false;
             }
@@ -57,7 +57,7 @@ namespace FirmwareUpdateApp
             total_check &= 0xFFFFFFFF;
 
             int j = 0;
-            for (j = 0; j < 74; j++)
+            for (j = 0; j < wanidef.HEX_HEAD_SIZE; j++)
             {
                 total_sum += hexdata[j];
             }
@@ -95,7 +95,7 @@ namespace FirmwareUpdateApp
             clearHexInfo();
 
             hexInfo.getDfuHexFileHeadInfo(pHexData);
-            hexfileSize = 74 + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
+            hexfileSize = wanidef.HEX_HEAD_SIZE + (int)hexInfo.app_size + (int)hexInfo.table_size + (int)hexInfo.bl_size + (int)hexInfo.sd_size + 4;
             if ( ((pid & 0xFFFFFFF0) == hexInfo.hexPID) && check_hexFile(pHexData, hexfileSize))
             {
                 hexfileData = new byte[hexfileSize];
@@ -112,7 +112,7 @@ namespace FirmwareUpdateApp
             byte[] headInf;
 
             headInf = wanidef.get_hexBinData(pid & 0xFFFFFFF0);
-            if(headInf.Length > 74)
+            if(headInf.Length > wanidef.HEX_HEAD_SIZE)
             {
                 info.getDfuHexFileHeadInfo(headInf);
                 return true;
