@@ -717,7 +717,6 @@ namespace FirmwareUpdateApp
 
         private void FirmwareUpdateProcess()
         {
-            string deviceLog = "";
             updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_NONE;
             bootloaderUpdateFinishFlag = false;
             if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
@@ -813,7 +812,7 @@ namespace FirmwareUpdateApp
                 if (updateDeviceType != wanidef.update_device_t.UPDATE_DEVICE_IS_NONE)
                 {
                     dfuStartFlag = true;
-                    print_log(deviceLog);
+                    print_log("");
                 }
                 else
                 {
@@ -847,7 +846,6 @@ namespace FirmwareUpdateApp
                             if ((norsarioMcu2Hex.hexfileData != null) && (norsarioMcu2Hex.hexfileSize > 0))
                             {
                                 updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_DONGLE_MCU2;
-                                currentDfuDongleFLag = true;
                                 currentDfuDongleFLag = true;
                                 norsarioDongle.start_mcu2DFU(ref norsarioMcu2Hex);
                             }
@@ -1019,7 +1017,7 @@ namespace FirmwareUpdateApp
             }
             else
             {
-                barStep = (int)((long)barIndex * 100L / (long)((ulong)(barMaxNumber / wanidef.USBDONGLEPACKKET_MAXSIZE)));//设置升级进度条
+                barStep = (int)(barIndex * 100L / (barMaxNumber / wanidef.USBDONGLEPACKKET_MAXSIZE));//设置升级进度条
             }
             barUpdateFlag = true;
         }

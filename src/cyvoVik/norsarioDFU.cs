@@ -505,11 +505,9 @@ namespace cyvoVik
         {
             if (flash_update_step == flash_update_step_t.FLASH_UPDATE_STEP_NONE)
             {
-                byte filetype;
-                filetype = hexfileType;
-                if ((filetype & 0x03) > 0)
+                if ((hexfileType & 0x03) > 0)
                 {
-                    if ((filetype & 0x02) > 0)
+                    if ((hexfileType & 0x02) > 0)
                     {
                         if (dfu_type == 1)
                         {

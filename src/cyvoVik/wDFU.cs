@@ -154,14 +154,14 @@ namespace cyvoVik
             longDataFlag = (byte)(pData[0] & 0x80); //蜊輶麐圉懈苞發苈耽腀儼箑箚腀堙猬췸堂
             CMD = (byte)(pData[0] & 0x1F);     //蜊輶麐圉懈
 
-            dataLong = (long)(pData[1]);
+            dataLong = pData[1];
             Len = pData[2] & 0x7F;
-            source = (long)pData[2];
+            source = pData[2];
             if (longDataFlag > 0)       //苈低腀竩煗LongData(腀堙猬췸堂苈쉊婎)
             {
-                dataLong = (long)(pData[1] | (pData[2] << 8));
+                dataLong = pData[1] | (pData[2] << 8);
                 Len = pData[3] & 0x7F;
-                source = (long)(pData[3]);
+                source = pData[3];
                 sizeIndex = 4;
             }
 
@@ -205,8 +205,6 @@ namespace cyvoVik
                             {
                                 dfu_step = dfu_step_t.DFU_SOFTDEVICE_START;
                                 updateSize = hexFileHeadInfo.sd_size + hexFileHeadInfo.bl_size + hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;
-                                
-                                string S1 = "2#" + wanisharetoall.get_versionString(hexFileHeadInfo.bl_version);
 
                                 hexfileType = 7;
                             }
@@ -215,16 +213,12 @@ namespace cyvoVik
                                 dfu_step = dfu_step_t.DFU_BOOTLOADER_START;
                                 updateSize = hexFileHeadInfo.bl_size + hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;
 
-                                string S1 = "2#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.bl_version);
-
                                 hexfileType = 6;
                             }
                             else
                             {
                                 dfu_step = dfu_step_t.DFU_APP_START;
                                 updateSize = hexFileHeadInfo.app_size + hexFileHeadInfo.table_size;
-
-                                string S1 = "1#" + wanisharetoall.get_bcmVersionString((ushort)hexFileHeadInfo.app_version);
                                 hexfileType = 4;
                             }
 
@@ -548,8 +542,7 @@ namespace cyvoVik
         }
         public bool readBootloaderUpdateFlag(uint pid)
         {
-            bool res = false;
-            return res;
+            return false;
         }
 
         //侘曇腴蛱

@@ -230,8 +230,7 @@ namespace jalroRio
 
         public static string get_hexdata(uint PID)
         {
-            string mdfsf = "";
-            return mdfsf;
+            return "";
         }
         static public byte[] get_hexBinData(uint PID)
         {

@@ -362,18 +362,12 @@ namespace jalroRio
 
         public static string get_versionString(uint version)
         {
-            string versionString = "";
-
-            versionString = (version / 1000000).ToString() + "." + (version % 1000000 / 1000).ToString() + "." + (version % 1000000 % 1000).ToString();
-            return versionString;
+            return (version / 1000000).ToString() + "." + (version % 1000000 / 1000).ToString() + "." + (version % 1000000 % 1000).ToString();
         }
 
         public static string get_bcmVersionString(ushort version)
         {
-            string versionString = "";
-
-            versionString = (version / 256).ToString() + "." + (version % 256 / 16).ToString() + (version % 16).ToString();
-            return versionString;
+            return (version / 256).ToString() + "." + (version % 256 / 16).ToString() + (version % 16).ToString();
         }
         public static string get_language(string str)
         {

@@ -199,8 +199,8 @@ namespace pelbenix
                             break;
                         }
 
-                        byte[] pdata = new byte[(int)usbDataRevceiveBuffer[1]];
-                        Array.Copy(usbDataRevceiveBuffer, 2, pdata, 0, (int)usbDataRevceiveBuffer[1]);
+                        byte[] pdata = new byte[usbDataRevceiveBuffer[1]];
+                        Array.Copy(usbDataRevceiveBuffer, 2, pdata, 0, usbDataRevceiveBuffer[1]);
 
                         wirelessDevice.rx_Process(pdata);
 

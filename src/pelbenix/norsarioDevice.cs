@@ -289,7 +289,7 @@ namespace pelbenix
                         Array.Copy(rxData, 4, Rx_FIFO, index * open_deviceinfo.maxSize, rxData[3]);
                         if ((rxData[0] & 0x80) == 0x80)
                         {
-                            int nameLength = Math.Min((int)Rx_FIFO[0], Rx_FIFO.Length - 1);
+                            int nameLength = Math.Min(Rx_FIFO[0], Rx_FIFO.Length - 1);
                             byte[] nameData = new byte[nameLength];
                             Array.Copy(Rx_FIFO, 1, nameData, 0, nameLength);
                             Info.name = Encoding.UTF8.GetString(nameData);
@@ -902,7 +902,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.OPEN_DEVICE_DRIVER_PIPE,
-                        (byte)0x81,
+                        0x81,
                         mac[0],
                         mac[1],
                         mac[2],
@@ -918,7 +918,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_DEVICE_STATE_NOTIFY,
                         driver_data.tx_profile,
                         driver_data.tx_type_index,
@@ -931,7 +931,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_BUTTONS_DATA,
                         driver_data.tx_profile,
                         driver_data.tx_type_index,
@@ -944,7 +944,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_PERFORMANCE_DATA,
                         driver_data.tx_profile,
                         driver_data.tx_type_index,
@@ -957,7 +957,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_LIGHTING_DATA,
                         driver_data.tx_profile,
                         driver_data.tx_type_index,
@@ -969,7 +969,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_MACROS_DATA,
                         driver_data.tx_profile,
                         driver_data.tx_type_index,
@@ -982,7 +982,7 @@ namespace pelbenix
                     sndBuffer = new byte[]
                     {
                         (byte)DEVICE_CMD_T.SYSTEM_USB_CMD,
-                        (byte)0x81,
+                        0x81,
                         (byte)SYSTEM_USB_CMD_TYPE.READ_PROFILES_NAME,
                         0,
                         0,

@@ -254,7 +254,7 @@ namespace pelbenix
 
                 //设备LOGO
                 int type_count = i+20;
-                Info.hostIndex = (byte)usbDataRxFifo[type_count+17];//GM825 +17位置是设备编号，A、B两个
+                Info.hostIndex = usbDataRxFifo[type_count+17];//GM825 +17位置是设备编号，A、B两个
             }
             if (readInfoFlag)
             {

@@ -213,11 +213,11 @@ namespace FirmwareUpdateApp
                 mcu1Info.dfumode = (pData[11] > 0);
                 if (mcu1Info.dfumode)
                 {
-                    mcu1Info.dfuVersion = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    mcu1Info.dfuVersion = (UInt16)(pData[4] + (pData[5] << 8));
                 }
                 else
                 {
-                    mcu1Info.version = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    mcu1Info.version = (UInt16)(pData[4] + (pData[5] << 8));
                 }
 
                 pos = 12;
@@ -237,7 +237,7 @@ namespace FirmwareUpdateApp
 
                     if (!mcu2Info.dfumode)
                     {
-                        mcu2Info.version = (UInt16)((UInt16)pData[pos + 4] + ((UInt16)pData[pos + 5] << 8));
+                        mcu2Info.version = (UInt16)(pData[pos + 4] + (pData[pos + 5] << 8));
                     }
 
                     Array.Copy(pData, pos+6, mac, 0, mac.Length);

@@ -300,11 +300,11 @@ namespace FirmwareUpdateApp
                 mcu1Info.dfumode = (pData[11] > 0);
                 if (mcu1Info.dfumode)
                 {
-                    mcu1Info.dfuVersion = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    mcu1Info.dfuVersion = (UInt16)(pData[4] + (pData[5] << 8));
                 }
                 else
                 {
-                    mcu1Info.version = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    mcu1Info.version = (UInt16)(pData[4] + (pData[5] << 8));
                 }
 
                 pos = 12;
@@ -324,7 +324,7 @@ namespace FirmwareUpdateApp
 
                     if (!mcu2Info.dfumode)
                     {
-                        mcu2Info.version = (UInt16)((UInt16)pData[pos + 4] + ((UInt16)pData[pos + 5] << 8));
+                        mcu2Info.version = (UInt16)(pData[pos + 4] + (pData[pos + 5] << 8));
                     }
 
                     Array.Copy(pData, pos+6, mac, 0, mac.Length);
@@ -358,11 +358,11 @@ namespace FirmwareUpdateApp
                 wirelessDeviceMcu1Info.dfumode = ((pData[11] & 0x02) > 0);
                 if (wirelessDeviceMcu1Info.dfumode)
                 {
-                    wirelessDeviceMcu1Info.dfuVersion = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    wirelessDeviceMcu1Info.dfuVersion = (UInt16)(pData[4] + (pData[5] << 8));
                 }
                 else
                 {
-                    wirelessDeviceMcu1Info.version = (UInt16)((UInt16)pData[4] + ((UInt16)pData[5] << 8));
+                    wirelessDeviceMcu1Info.version = (UInt16)(pData[4] + (pData[5] << 8));
                 }
 
 
@@ -379,7 +379,7 @@ namespace FirmwareUpdateApp
                 }
                 else
                 {
-                    wirelessDeviceMcu2Info.version = (UInt16)((UInt16)pData[pos + 4] + ((UInt16)pData[pos + 5] << 8));
+                    wirelessDeviceMcu2Info.version = (UInt16)(pData[pos + 4] + (pData[pos + 5] << 8));
                     Array.Copy(pData, pos+6, mac, 0, mac.Length);
                     wirelessDeviceMcu2Info.mac = wanisharetoall.ToHexString(mac);
                     wirelessDeviceMcu2Info.dfumode = ((pData[pos + 11] & 0x02) > 0);
