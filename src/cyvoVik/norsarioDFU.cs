@@ -170,9 +170,9 @@ namespace cyvoVik
                 return false;
             }
 
-            string str0 = PIDnew.ToString("X8");
+            string pidString = PIDnew.ToString("X8");
 
-            if (filename.Substring(16, 8) == str0)
+            if (filename.Substring(16, 8) == pidString)
             {
                 if (wanisharetoall.check_hexFileMD5(filefullname, hex))
                 {
@@ -187,20 +187,20 @@ namespace cyvoVik
         {
             if (PID == 0xFFFFFFF0 || check_updatefilesname(PID, filefullname, hex))
             {
-                string[] data;
-                System.Byte[] data0;
+                string[] lines;
+                System.Byte[] lineBytes;
                 hexfile = hex;
                 hexfilename = filefullname;
 
-                data = hex.Replace("\r", "").Split('\n');
+                lines = hex.Replace("\r", "").Split('\n');
 
-                foreach (string str0 in data)
+                foreach (string line in lines)
                 {
-                    if (str0.Substring(0,1) == "$")
+                    if (line.Substring(0,1) == "$")
                     {
                         app_size = 0;
                         table_size = 0;
-                        string[] infodata = str0.Split(';');
+                        string[] infodata = line.Split(';');
 
                         hexPID = UInt32.Parse(infodata[0].Substring(1), System.Globalization.NumberStyles.HexNumber);
 
@@ -238,13 +238,13 @@ namespace cyvoVik
                         bl_crc = UInt32.Parse(infodata[16], System.Globalization.NumberStyles.HexNumber);
                         bl_version = UInt32.Parse(infodata[17], System.Globalization.NumberStyles.HexNumber);
 
-                        data0 = hexStringToBytes(infodata[18]);
+                        lineBytes = hexStringToBytes(infodata[18]);
 
-                        if (data0.Length > aesKeys.Length)
+                        if (lineBytes.Length > aesKeys.Length)
                         {
                             return false;
                         }
-                        Array.Copy(data0, aesKeys, data0.Length);
+                        Array.Copy(lineBytes, aesKeys, lineBytes.Length);
 
                         apphexData = new byte[app_size + table_size];
                         for (int i = 0; i < apphexData.Length; i ++)
@@ -260,23 +260,23 @@ namespace cyvoVik
                             }
                         }
                     }
-                    else if (str0.Substring(0, 1) == "#")
+                    else if (line.Substring(0, 1) == "#")
                     {
-                        data0 = hexStringToBytes(str0.Substring(1));
-                        if (apphexData == null || data0.Length > apphexData.Length)
+                        lineBytes = hexStringToBytes(line.Substring(1));
+                        if (apphexData == null || lineBytes.Length > apphexData.Length)
                         {
                             return false;
                         }
-                        Array.Copy(data0, 0, apphexData, 0, data0.Length);
+                        Array.Copy(lineBytes, 0, apphexData, 0, lineBytes.Length);
                     }
-                    else if (str0.Substring(0, 1) == "&")
+                    else if (line.Substring(0, 1) == "&")
                     {
-                        data0 = hexStringToBytes(str0.Substring(1));
-                        if (boothexData == null || data0.Length > boothexData.Length)
+                        lineBytes = hexStringToBytes(line.Substring(1));
+                        if (boothexData == null || lineBytes.Length > boothexData.Length)
                         {
                             return false;
                         }
-                        Array.Copy(data0, 0, boothexData, 0, data0.Length);
+                        Array.Copy(lineBytes, 0, boothexData, 0, lineBytes.Length);
                     }
                 }
                 return true;
@@ -892,19 +892,19 @@ namespace cyvoVik
                 {//open 回复
                     if (dfu_rng_cmp())
                     {
-                        byte typeme = 0;
+                        byte newHexfileType = 0;
                         dfu_step = dfu_step_t.DFU_HEXFILE_INFO;
 
                         old_version.sdVersion = (uint)(DfuRevceiveBuffer[7] | (DfuRevceiveBuffer[8] << 8) | (DfuRevceiveBuffer[9] << 16) | (DfuRevceiveBuffer[10] << 24));
                         old_version.appVersion = (uint)(DfuRevceiveBuffer[11] | (DfuRevceiveBuffer[12] << 8) | (DfuRevceiveBuffer[13] << 16) | (DfuRevceiveBuffer[14] << 24));
                         
-                        string estrimg = "";
+                        string appVersionString = "";
                         if (old_version.appVersion > 0 && old_version.appVersion < UInt32.MaxValue)
                         {
-                            estrimg = wanisharetoall.get_versionString(old_version.appVersion);
+                            appVersionString = wanisharetoall.get_versionString(old_version.appVersion);
                         }
 
-                        dfu_event((int)EVENTCODE.DFU_APPVERSION, dfu_type, estrimg);
+                        dfu_event((int)EVENTCODE.DFU_APPVERSION, dfu_type, appVersionString);
 
                         if (firstlyUpdateFlag == false)
                         {
@@ -914,17 +914,17 @@ namespace cyvoVik
 
                         if (sd_size > 0 && old_version.sdVersion != sd_version)
                         {
-                            typeme += 1;
+                            newHexfileType += 1;
                         }
                         if (bl_size > 0 && old_version.blVersion != bl_version)
                         {
-                            typeme += 2;
+                            newHexfileType += 2;
                         }
                         string estr = "";
                         {
-                            if (typeme == 0)
+                            if (newHexfileType == 0)
                             {
-                                typeme = 4;
+                                newHexfileType = 4;
                                 estr = "1#" + wanisharetoall.get_versionString(app_version);
                                 loadingBar_init((int)((app_size + table_size) / flash_update_bagMaxSize));
                             }
@@ -941,9 +941,9 @@ namespace cyvoVik
                                 loadingBar_init((int)((sd_size + bl_size) / flash_update_bagMaxSize));
                             }
                         }
-                        if (typeme != hexfileType)
+                        if (newHexfileType != hexfileType)
                         {
-                            hexfileType = typeme;
+                            hexfileType = newHexfileType;
                             dfu_event((int)EVENTCODE.DFU_START_EVENT, dfu_type, estr + "#" + hexfileType.ToString());
                         }
                     }

@@ -554,7 +554,7 @@ namespace cyvoVik
 
         public void pelbenix_senddfu_request(byte flag)//滳ヶ砦峪
         {
-            byte[] aaaa = new byte[] {
+            byte[] txBuffer = new byte[] {
                 0x1D,       //laserdisk獄
                 0x00,       //籵橈data欺晞閛ODE
                 0x8B,       //蜊婇撑（data欺撰鑲）
@@ -571,13 +571,13 @@ namespace cyvoVik
                 wirelessAddress[3],
                 wirelessAddress[4],
             };
-            norsarioDfu_Send(aaaa, aaaa.Length);
+            norsarioDfu_Send(txBuffer, txBuffer.Length);
         }
 
         public void pelbenix_senddfu_hexinfo()
         {
 
-            byte[] aaaa = new byte[] {
+            byte[] txBuffer = new byte[] {
                 0x1D,       //laserdisk獄
                 0x00,
                 0x8D,       //蜊婇撑（data欺撰鑲）腀苞data欺(吔)法儼 壼 睿昧
@@ -597,7 +597,7 @@ namespace cyvoVik
                 hexFileHeadInfo.aesKeys[5],
                 hexFileHeadInfo.aesKeys[6],
             };
-            norsarioDfu_Send(aaaa, aaaa.Length);
+            norsarioDfu_Send(txBuffer, txBuffer.Length);
         }
 
         public void pelbenix_senddfu_appinfo()//滳ヶ砦峪
@@ -605,7 +605,7 @@ namespace cyvoVik
             flash_update_bagTotal =( hexFileHeadInfo.app_size % flash_update_bagMaxSize )!=0 ? hexFileHeadInfo.app_size / flash_update_bagMaxSize + 1 : hexFileHeadInfo.app_size / flash_update_bagMaxSize;
             flash_update_bagIndex = 0;
 
-            byte[] aaaa = new byte[] {
+            byte[] txBuffer = new byte[] {
 
                 0x1D,       //laserdisk獄
                 0x00,
@@ -628,7 +628,7 @@ namespace cyvoVik
                 (byte)( (hexFileHeadInfo.app_crc >> 24) & 0xFF),
 
             };
-            norsarioDfu_Send(aaaa, aaaa.Length);
+            norsarioDfu_Send(txBuffer, txBuffer.Length);
         }
 
         public void pelbenix_senddfu_softdeviceinfo()//滳ヶ砦峪
@@ -636,7 +636,7 @@ namespace cyvoVik
             flash_update_bagTotal = (hexFileHeadInfo.sd_size % flash_update_bagMaxSize) != 0 ? hexFileHeadInfo.sd_size / flash_update_bagMaxSize + 1 : hexFileHeadInfo.sd_size / flash_update_bagMaxSize;
             flash_update_bagIndex = 0;
 
-            byte[] aaaa = new byte[] {
+            byte[] txBuffer = new byte[] {
 
                 0x1D,       //laserdisk獄
                 0x00,
@@ -659,7 +659,7 @@ namespace cyvoVik
                 (byte)( (hexFileHeadInfo.sd_crc >> 24) & 0xFF),
 
             };
-            norsarioDfu_Send(aaaa, aaaa.Length);
+            norsarioDfu_Send(txBuffer, txBuffer.Length);
         }
 
         public void pelbenix_senddfu_bootloaderinfo()//滳ヶ砦峪
@@ -667,7 +667,7 @@ namespace cyvoVik
             flash_update_bagTotal = (hexFileHeadInfo.bl_size % flash_update_bagMaxSize) != 0 ? hexFileHeadInfo.bl_size / flash_update_bagMaxSize + 1 : hexFileHeadInfo.bl_size / flash_update_bagMaxSize;
             flash_update_bagIndex = 0;
 
-            byte[] aaaa = new byte[] {
+            byte[] txBuffer = new byte[] {
 
                 0x1D,       //laserdisk獄
                 0x00,
@@ -690,7 +690,7 @@ namespace cyvoVik
                 (byte)( (hexFileHeadInfo.bl_crc >> 24) & 0xFF),
 
             };
-            norsarioDfu_Send(aaaa, aaaa.Length);
+            norsarioDfu_Send(txBuffer, txBuffer.Length);
         }
 
 

@@ -235,24 +235,24 @@ namespace jalroRio
         static public byte[] get_hexBinData(uint PID)
         {
             uint DEVPID = PID & 0xfffffff0;
-            byte[] retaray=null;
+            byte[] hexBinData=null;
             if (DEVPID == DEVICE_MCU1_PID)
             {
-                retaray = Resources.mouseMcu1;
+                hexBinData = Resources.mouseMcu1;
             }
             else if (DEVPID == NORDONGLE_PID)
             {
-                retaray = Resources.norDongMcu1;
+                hexBinData = Resources.norDongMcu1;
             }
             else if (DEVPID == DONGLE_MCU1_PID)
             {
-                retaray = Resources.dongMcu1;
+                hexBinData = Resources.dongMcu1;
             }
             else if (DEVPID == DONGLE_MCU2_PID)
             {
-                retaray = Resources.dongleMcu2;
+                hexBinData = Resources.dongleMcu2;
             }
-            return retaray;
+            return hexBinData;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]

@@ -60,13 +60,13 @@ namespace jalroRio
             }
             return bytes;
         }
-        public static string get_md5(string srcStr, string wanistr)
+        public static string get_md5(string srcStr, string salt)
         {
-            return ToHexString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(srcStr + wanistr)));
+            return ToHexString(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(srcStr + salt)));
         }
-        public static byte[] get_md5byte(string srcStr, string wanistr)
+        public static byte[] get_md5byte(string srcStr, string salt)
         {
-            return MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(srcStr + wanistr));
+            return MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(srcStr + salt));
         }
         public static string get_aesencodeStr(string srcStr, byte[] key)
         {
@@ -93,8 +93,8 @@ namespace jalroRio
                     i = bytes.Length;
                 }
 
-                pelbenix.aes aa = new pelbenix.aes();
-                src = aa.AES_Encrypt(src, key);
+                pelbenix.aes aesCipher = new pelbenix.aes();
+                src = aesCipher.AES_Encrypt(src, key);
                 hexString += ToHexString(src);
             }
             return hexString;
@@ -118,8 +118,8 @@ namespace jalroRio
                         Array.Copy(origBytes, i, src, 0, 16);//第一个16byte数据存到src中
                     }
                     key[10] = (byte)(i & 0xFF);
-                    pelbenix.aes aa = new pelbenix.aes();
-                    src = aa.AES_Decrypt(src, key);
+                    pelbenix.aes aesCipher = new pelbenix.aes();
+                    src = aesCipher.AES_Decrypt(src, key);
                     Array.Copy(src, 0, origBytes, i, 16);//这个16byte的数据解密后存储到原有数据的buff里面
                 }
 
@@ -238,22 +238,22 @@ namespace jalroRio
             return tempstr;
         }
 
-        public static string open_strfile(string wmp_file)
+        public static string open_strfile(string filepath)
         {
             string text = "";
-            if (!File.Exists(wmp_file))
+            if (!File.Exists(filepath))
             {
                 return text;
             }
 
-            StreamReader appensr = new StreamReader(wmp_file, Encoding.Default);
+            StreamReader reader = new StreamReader(filepath, Encoding.Default);
             try
             {
-                text = appensr.ReadToEnd();
+                text = reader.ReadToEnd();
             }
             finally
             {
-                appensr.Close();
+                reader.Close();
             }
 
             return text;
@@ -268,15 +268,15 @@ namespace jalroRio
             string strFname = filepath.Substring(filepath.LastIndexOf('\\') + 1);//MD5后面要加上名字进行MD5加密
             strFname = strFname.Remove(strFname.LastIndexOf('.'));
 
-            StreamReader appensr = new StreamReader(filepath, Encoding.Default);
+            StreamReader reader = new StreamReader(filepath, Encoding.Default);
             string text = "";
             try
             {
-                text = appensr.ReadToEnd();
+                text = reader.ReadToEnd();
             }
             finally
             {
-                appensr.Close();
+                reader.Close();
             }
 
             string md5text = "";

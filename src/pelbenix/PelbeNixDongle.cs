@@ -227,13 +227,13 @@ namespace pelbenix
         /* clear cmd execute status */
         public bool clear_usbCMD_Request()
         {
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
                             (byte)PELBENIXCMD.AG_USB_CLEAR,
                             0x01,
                             0x02,
                             00
                         };
-            bool result = usb_send(cmd_bootdata);            
+            bool result = usb_send(cmd_data);            
             Thread.Sleep(10);
             return result;
         }
@@ -262,7 +262,7 @@ namespace pelbenix
             {
                 ag_usb_rng[i] = (byte)((ran.Next(0, 255)) & 0xff);
             }
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
 					(byte)PELBENIXCMD.AG_USB_INFO_READ,
 					getInfoIndex,//请求index
 					ag_usb_rng[0],
@@ -271,7 +271,7 @@ namespace pelbenix
 					ag_usb_rng[3],
 					ag_usb_rng[4]
 			};
-            usb_send(cmd_bootdata);
+            usb_send(cmd_data);
         }
         public void timer_handler()  //定时器函数,需要定时任务
         {
@@ -286,23 +286,23 @@ namespace pelbenix
 
         public void get_device_notify_request()
         {
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
 					0x46,
 					0x81,
 					0x01,
 				};
-            usb_send(cmd_bootdata);
+            usb_send(cmd_data);
         }
 
 
         public void get_cmd_dongle_state()
         {
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
 					0x58,
 					0x81,
 					0x01,
 				};
-            usb_send(cmd_bootdata);
+            usb_send(cmd_data);
         }
         void get_Info()
         {
@@ -362,10 +362,10 @@ namespace pelbenix
         //USB DFU无线更新过程中使用的USB发送数据函数
         bool usbDongleDfu_Tx(byte[] dfuAckData)
         {
-            byte[] surface_PTCmd = new byte[dfuAckData.Length + 1];
-            surface_PTCmd[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS; //0x06 为DFU类型命令
-            Array.Copy(dfuAckData, 0, surface_PTCmd, 1, dfuAckData.Length);
-            if (usb_send(surface_PTCmd))
+            byte[] usbPacket = new byte[dfuAckData.Length + 1];
+            usbPacket[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS; //0x06 为DFU类型命令
+            Array.Copy(dfuAckData, 0, usbPacket, 1, dfuAckData.Length);
+            if (usb_send(usbPacket))
             {
                 return true;
             }
@@ -391,10 +391,10 @@ namespace pelbenix
         bool wirelessDeviceDfu_Tx(byte[] txData)
         {
 
-            byte[] surface_PTCmd = new byte[txData.Length + 1];
-            surface_PTCmd[0] = (byte)PELBENIXCMD.AG_DEVICEDFU_COMMADS;
-            Array.Copy(txData, 0, surface_PTCmd, 1, txData.Length);
-            if (usb_send(surface_PTCmd))
+            byte[] usbPacket = new byte[txData.Length + 1];
+            usbPacket[0] = (byte)PELBENIXCMD.AG_DEVICEDFU_COMMADS;
+            Array.Copy(txData, 0, usbPacket, 1, txData.Length);
+            if (usb_send(usbPacket))
             {
                 return true;
             }
@@ -420,11 +420,11 @@ namespace pelbenix
         }
         bool usbDevice_Tx(byte[] txData)
         {
-            byte[] surface_PTCmd = new byte[txData.Length + 2];
-            surface_PTCmd[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
-            surface_PTCmd[1] = (byte)txData.Length;
-            Array.Copy(txData, 0, surface_PTCmd, 2, txData.Length);
-            return usb_send(surface_PTCmd);
+            byte[] usbPacket = new byte[txData.Length + 2];
+            usbPacket[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
+            usbPacket[1] = (byte)txData.Length;
+            Array.Copy(txData, 0, usbPacket, 2, txData.Length);
+            return usb_send(usbPacket);
         }
     }
 }

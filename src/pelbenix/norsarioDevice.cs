@@ -230,8 +230,8 @@ namespace pelbenix
             {
                 if (txPendingDatas.Count > 0)
                 {
-                    var sd = txPendingDatas[0];
-                    if ((rxData[0] & 0x7F) == sd[0] + 1 && sd[7] == rxData[1] && sd[8] == rxData[2])
+                    var pendingData = txPendingDatas[0];
+                    if ((rxData[0] & 0x7F) == pendingData[0] + 1 && pendingData[7] == rxData[1] && pendingData[8] == rxData[2])
                     {
                         txPendingDatas.Remove(txPendingDatas[0]);
                     }

@@ -166,13 +166,13 @@ namespace pelbenix
         /* clear cmd execute status */
         public bool clear_usbCMD_Request()
         {
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
                             (byte)PELBENIXCMD.AG_USB_CLEAR,
                             0x01,
                             0x02,
                             00
                         };
-            return usb_send(cmd_bootdata);
+            return usb_send(cmd_data);
         }
         /*——————————————————————————————————start读取USB设备信息——————————————————————————————————*/
         public void start_ReadInfo()
@@ -198,7 +198,7 @@ namespace pelbenix
             {
                 ag_usb_rng[i] = (byte)((ran.Next(0, 255)) & 0xff);
             }
-            byte[] cmd_bootdata = {
+            byte[] cmd_data = {
 					(byte)PELBENIXCMD.AG_USB_INFO_READ,
 					getInfoIndex,//请求index
 					ag_usb_rng[0],
@@ -207,7 +207,7 @@ namespace pelbenix
 					ag_usb_rng[3],
 					ag_usb_rng[4]
 			};
-            usb_send(cmd_bootdata);
+            usb_send(cmd_data);
         }
         public void timer_handler()  //定时器函数,需要定时任务
         {
@@ -275,10 +275,10 @@ namespace pelbenix
 
         bool usbDeviceDFU_Tx(byte[] dfuAckData)
         {
-            byte[] surface_PTCmd = new byte[dfuAckData.Length + 1];
-            surface_PTCmd[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS; //0X06 为DF类型命令
-            Array.Copy(dfuAckData, 0, surface_PTCmd, 1, dfuAckData.Length);
-            return usb_send(surface_PTCmd);
+            byte[] usbPacket = new byte[dfuAckData.Length + 1];
+            usbPacket[0] = (byte)PELBENIXCMD.AG_USB_DFUCOMMADS; //0X06 为DF类型命令
+            Array.Copy(dfuAckData, 0, usbPacket, 1, dfuAckData.Length);
+            return usb_send(usbPacket);
         }
 
 
@@ -293,18 +293,18 @@ namespace pelbenix
         }
         bool usbDevice_Tx(byte[] txData)
         {
-            byte[] surface_PTCmd = new byte[txData.Length + 2];
-            surface_PTCmd[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
-            surface_PTCmd[1] = (byte)txData.Length;
-            Array.Copy(txData, 0, surface_PTCmd, 2, txData.Length);
-            return usb_send(surface_PTCmd);
+            byte[] usbPacket = new byte[txData.Length + 2];
+            usbPacket[0] = (byte)PELBENIXCMD.AG_DEVICE_COMMADS;
+            usbPacket[1] = (byte)txData.Length;
+            Array.Copy(txData, 0, usbPacket, 2, txData.Length);
+            return usb_send(usbPacket);
         }
 
         bool usbDevice_Driver_Tx(byte[] txData)
         {
-            byte[] surface_PTCmd = new byte[txData.Length];
-            Array.Copy(txData, 0, surface_PTCmd, 0, txData.Length);
-            return usb_send(surface_PTCmd);
+            byte[] usbPacket = new byte[txData.Length];
+            Array.Copy(txData, 0, usbPacket, 0, txData.Length);
+            return usb_send(usbPacket);
         }
 
     }
