@@ -1,6 +1,6 @@
 // Example caller of the older USB protocol stack (part 002): nothing in the program calls it and its
 // caller is not part of this program, so this console program does the caller's part. It finds the
-// older wired mouse and dongle with init.cfg's VID/PID and runs jobs L1-L7 in turn, printing the events.
+// older wired mouse and dongle with init.cfg's VID/PID and runs each step in turn, printing the events.
 //   mono LanreTraExample.exe [firmware folder]
 // With no device here, plug in the stand-ins: USB_STANDIN_DEVICES=1915:8901,1915:8902
 using System;
@@ -36,11 +36,11 @@ namespace LanreTraExample
             };
             bool ok = true;
 
-            Console.WriteLine("L1: wired device info");
+            Console.WriteLine("wired device info");
             ok &= Step(link, device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(device.Info);
 
-            Console.WriteLine("L2: wired device update");
+            Console.WriteLine("wired device update");
             string deviceFile = link.FirmwareFile(folder, device.Info.pid);
             ok &= Step(link, () => device.start_usbDeviceUpdate(deviceFile, wanisharetoall.open_strfile(deviceFile)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             Console.WriteLine("  progress: " + progress);
@@ -50,12 +50,12 @@ namespace LanreTraExample
             Console.WriteLine("  a file for another PID:");
             ok &= Step(link, () => device.start_usbDeviceUpdate(otherFile, wanisharetoall.open_strfile(otherFile)), (int)norsarioDFU.EVENTCODE.DFU_HEXERROR_EVENT);
 
-            Console.WriteLine("L3: dongle info");
+            Console.WriteLine("dongle info");
             ok &= Step(link, dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(dongle.Info);
             Console.WriteLine("  paired device PID {0:X8}", dongle.Info.device_pid);
 
-            Console.WriteLine("L4: dongle update");
+            Console.WriteLine("dongle update");
             string dongleFile = link.FirmwareFile(folder, dongle.Info.pid);
             progress = "";
             ok &= Step(link, () => dongle.start_usbDongleUpdate(dongleFile, wanisharetoall.open_strfile(dongleFile)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
@@ -63,21 +63,21 @@ namespace LanreTraExample
             ok &= Step(link, dongle.start_ReadInfo, (int)PelbeNixDongle.EVENTCODE.GET_USB_INFO_EVENT);
             PrintInfo(dongle.Info);
 
-            Console.WriteLine("L5: paired wireless device update through the dongle");
+            Console.WriteLine("paired wireless device update through the dongle");
             progress = "";
             ok &= Step(link, () => dongle.start_to_requestDFU(1), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             Console.WriteLine("  progress: " + progress);
             ok &= Step(link, dongle.wirelessDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             dongle.wirelessDevice.stop_FindDevices();
 
-            Console.WriteLine("L6: find devices, open the driver pipe");
+            Console.WriteLine("find devices, open the driver pipe");
             ok &= Step(link, device.usbDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             device.usbDevice.stop_FindDevices();
             ok &= Step(link, device.usbDevice.driver_start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             device.usbDevice.driver_open_Device(device.usbDevice.Info, 62, 10, 2);
             ok &= link.Settle();
 
-            Console.WriteLine("L7: mouse settings");
+            Console.WriteLine("mouse settings");
             byte[] written = new byte[130];
             written[1] = 0x01;
             for (int i = 0; i < 16; i++)
@@ -104,7 +104,7 @@ namespace LanreTraExample
                 ok &= link.Settle();
             }
 
-            Console.WriteLine(ok ? "all jobs done" : "a job failed");
+            Console.WriteLine(ok ? "all steps done" : "a step failed");
             return ok ? 0 : 1;
         }
 
