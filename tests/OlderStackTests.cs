@@ -44,6 +44,15 @@ namespace FirmwareUpdateApp.Tests
             return link.sent.Any(packet => packet[0] == first && packet[1] == second);
         }
 
+        // a device command reply that declares one byte more than its packet holds
+        private static byte[] Overlong()
+        {
+            byte[] packet = new byte[64];
+            packet[0] = 0x09;
+            packet[1] = 63;
+            return packet;
+        }
+
         private void UpdateDevice(string file)
         {
             link.device.start_usbDeviceUpdate(file, wanisharetoall.open_strfile(file));
@@ -121,6 +130,7 @@ namespace FirmwareUpdateApp.Tests
             link.onEvent = delegate (int code, int type, string text) { found = text; };
             Step(link.dongle.wirelessDevice.start_FindDevices, (int)norsarioDevice.EVENTCODE.DEVICE_GET_FIND_EVENT);
             Assert.Equal("2#5#00001A71#E47A2C0171#1.2.0#90", found);
+            link.dongle.on_usb_data_receive(Overlong(), 65);
         }
 
         [Fact]
@@ -139,6 +149,7 @@ namespace FirmwareUpdateApp.Tests
             link.sent.Clear();
             link.device.usbDevice.add_TxData(pelbenix.norsarioDevice.DEVICE_CMD_T.DEVICE_INFO_NAME_CMD, 0, new byte[0]);
             Assert.Equal(new byte[] { 0x08, 10, 0x06 }, link.sent[0].Take(3));
+            link.device.on_usb_data_receive(Overlong(), 65);
         }
 
         [Fact]

@@ -132,7 +132,7 @@ namespace cyvoVik
             bool retdata = false;
 
             string filename = filepath.Substring(filepath.LastIndexOf('\\') + 1);
-            filename = filename.Substring(filepath.LastIndexOf('/') + 1);
+            filename = filename.Substring(filename.LastIndexOf('/') + 1);
             filename = filename.Remove(filename.LastIndexOf('.'));
             if (fileStr == "")
             {

@@ -194,7 +194,7 @@ namespace pelbenix
                     }
                     {
                         //获取剩余长度
-                        if (usbDataRevceiveBuffer[1] > (size - 2))//数据长度不足
+                        if (usbDataRevceiveBuffer[1] > (size - 3))//数据长度不足
                         {
                             break;
                         }

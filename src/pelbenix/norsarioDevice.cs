@@ -339,7 +339,7 @@ namespace pelbenix
                         {
                             if (Rx_FIFO[0] > 0 && Rx_FIFO[0] <= 16)
                             {
-                                byte[] sn_data = new byte[17];
+                                byte[] sn_data = new byte[Rx_FIFO[0]];
                                 Array.Copy(Rx_FIFO, 1, sn_data, 0, Rx_FIFO[0]);
                                 Info.sn = Encoding.UTF8.GetString(sn_data);
                                 //查询设备并获取序列号，填充到相应的设备中

@@ -141,7 +141,7 @@ namespace pelbenix
                         break;
                     case (byte)PELBENIXCMD.AG_DEVICE_COMMADS_ACK:
                         {
-                            if (usbDataRevceiveBuffer[1] > 0)
+                            if (usbDataRevceiveBuffer[1] > 0 && usbDataRevceiveBuffer[1] <= size - 3)
                             {
                                 byte[] pdata = new byte[usbDataRevceiveBuffer[1]];
                                 Array.Copy(usbDataRevceiveBuffer, 2, pdata, 0, pdata.Length);
