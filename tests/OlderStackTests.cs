@@ -74,7 +74,9 @@ namespace FirmwareUpdateApp.Tests
         public void WiredDeviceUpdateStartsProgressesAndEnds()
         {
             Step(link.device.start_ReadInfo, (int)pelbenixDevice.EVENTCODE.GET_USB_INFO_EVENT);
-            Step(() => UpdateDevice(link.FirmwareFile(folder, link.device.Info.pid)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
+            // a base directory joined with a subpath mixes the separators
+            string file = link.FirmwareFile(folder, link.device.Info.pid);
+            Step(() => link.device.start_usbDeviceUpdate("C:\\Firmware/" + Path.GetFileName(file), wanisharetoall.open_strfile(file)), (int)norsarioDFU.EVENTCODE.DFU_END_EVENT);
             int start = link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_START_EVENT);
             Assert.True(start >= 0 && start < link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_STEP_EVENT) && link.events.LastIndexOf((int)norsarioDFU.EVENTCODE.DFU_STEP_EVENT) < link.events.IndexOf((int)norsarioDFU.EVENTCODE.DFU_END_EVENT));
             // the page's last data packet, and only that one, carries the end flag

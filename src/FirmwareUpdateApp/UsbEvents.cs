@@ -474,7 +474,7 @@ namespace FirmwareUpdateApp
                 case (int)wanidef.EVENTCODE.DFU_END_EVENT:
                     dfu_updating_Codetype = 0;
                     string[] strArray = eventsMessage.Split(new char[] { '#' });
-                    if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
+                    if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO || updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_DEVICE)
                     {
                         if (strArray[0] == "1")
                         {
@@ -898,6 +898,23 @@ namespace FirmwareUpdateApp
                     }
                 }
             }
+            else if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_DEVICE)
+            {
+                if (norsarioDevice.mcu1Info.pid != 0 && (norsarioDevice.mcu1Info.dfumode || (norsarioDevice.mcu1Info.version != deviceMcu1HexInfo.app_version)))
+                {
+                    if ((norsarioMcu1Hex.hexfileData != null) && (norsarioMcu1Hex.hexfileSize > 0))
+                    {
+                        updateDeviceType = wanidef.update_device_t.UPDATE_DEVICE_IS_DEVICE_MCU1;
+                        norsarioDevice.start_mcu1DFU(ref norsarioMcu1Hex);
+                    }
+                }
+            }
+
+            if ((updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_DONGLE || updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_DEVICE) && (updateDeviceType == wanidef.update_device_t.UPDATE_DEVICE_IS_NONE))
+            {
+                updateSelectType = wanidef.update_type_t.UPDATE_TYPE_IS_NONE;
+                print_log("");
+            }
         }
 
         public void reStartFirmwareUpdate()
@@ -1011,13 +1028,13 @@ namespace FirmwareUpdateApp
 
         private void setBarPos(int value)
         {
-            if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO)
+            if (updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_AUTO || updateSelectType == wanidef.update_type_t.UPDATE_TYPE_IS_NONE || barMaxNumber < wanidef.USBDONGLEPACKKET_MAXSIZE)
             {
                 barStep = value;//设置升级进度条
             }
             else
             {
-                barStep = (int)(barIndex * 100L / (barMaxNumber / wanidef.USBDONGLEPACKKET_MAXSIZE));//设置升级进度条
+                barStep = (int)(++barIndex * 100L / (barMaxNumber / wanidef.USBDONGLEPACKKET_MAXSIZE));//设置升级进度条
             }
             barUpdateFlag = true;
         }
@@ -1051,7 +1068,7 @@ namespace FirmwareUpdateApp
             barMaxNumber += (norsarioMcu1Hex.hexInfo.app_size + norsarioMcu1Hex.hexInfo.bl_size);
             if (currentDfuDongleFLag)//要升级DONGLE
             {
-                if ((norsarioDongle.mcu2Info.pid != 0) && (norsarioMcu1Hex.hexInfo.app_version != norsarioDongle.mcu2Info.version))
+                if ((norsarioDongle.mcu2Info.pid != 0) && (dongleMcu2HexInfo.app_version != norsarioDongle.mcu2Info.version))
                 {
                     byte[] pData = new byte[pHexData.Length - norsarioMcu1Hex.hexfileSize];//整个升级文件的数据减去app区的数据起码包含upgradeFor16位指针的IC的数据
 

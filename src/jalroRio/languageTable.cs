@@ -48,7 +48,7 @@ namespace jalroRio
                 { "Click to go into device's firmware update page","点击进入固件更新页面","點擊進入固件更新頁面","ファームウェア更新ページに入るにはクリックしてください。","클릭 플러그인 업데이트 페이지","Klicken Sie, um die Firmware-Update-Seite einzugeben","Щёлкните на вкладке обновления прошивки"},
                 { "Firmware","固件","固件","ファームウェア","고물","Firmware","крепление"},
                 { "More","更多","更多","その他","더","Mehr","больше"},
-                { "Current Bootloader Version","当前升级固件版本","當前升級固件版本","현재 불러오기 프로그램 버전","현재 불러오기 프로그램 버전","Current Bootloader Version","Загрузить версию текущей программы"},
+                { "Current Bootloader Version","当前升级固件版本","當前升級固件版本","現在のブートローダーバージョン","현재 불러오기 프로그램 버전","Current Bootloader Version","Загрузить версию текущей программы"},
                 { "Host","主机","主機","ホスト","호스트","Rechner","узел"},
                 { "Config","配置","配置","設定","배치","Konfiguration","Настройка"},
                 { "Backlight","背光灯","背光燈","バックライト","배광","Hintergrundbeleuchtung","засвет"},

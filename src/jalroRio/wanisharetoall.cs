@@ -298,7 +298,7 @@ namespace jalroRio
             bool ret = false;
 
             string strFname = filepath.Substring(filepath.LastIndexOf('\\') + 1);//MD5后面要加上名字进行MD5加密
-            strFname = strFname.Substring(filepath.LastIndexOf('/') + 1);
+            strFname = strFname.Substring(strFname.LastIndexOf('/') + 1);
 
             if (fileStr == null || fileStr == "")
             {
@@ -323,7 +323,7 @@ namespace jalroRio
         {
             bool ret = false;
             string strFname = filepath.Substring(filepath.LastIndexOf('\\') + 1);//MD5后面要加上名字进行MD5加密
-            strFname = strFname.Substring(filepath.LastIndexOf('/') + 1);
+            strFname = strFname.Substring(strFname.LastIndexOf('/') + 1);
             strFname = strFname.Remove(strFname.LastIndexOf('.'));
 
 
